@@ -190,7 +190,7 @@ namespace Mediachase.WebSaltatoryControl
 				if (info != null)
 				{
 					CreateWebControl (cp, info, ctlData.Settings);
-					cp.ControlWrappers.OrderChanged (false);
+					cp.ControlWrappers.ForceChanged (false);
 				}
 			}
 		}

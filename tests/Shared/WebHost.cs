@@ -44,16 +44,16 @@ public sealed class WebHost : IDisposable
 	}
 
 	/// <summary>
-	/// The checkout's top folder: the nearest folder above the test assembly that holds IBN.slnx.
+	/// The checkout's top folder: the nearest folder above this test assembly that holds IBN.slnx.
 	/// </summary>
 	public static string RepoRoot
 	{
 		get
 		{
-			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			string dir = Path.GetDirectoryName( typeof( WebHost ).Assembly.Location );
 			while( !File.Exists( Path.Combine( dir, "IBN.slnx" ) ) )
 			{
-				dir = Path.GetDirectoryName( dir.TrimEnd( '/' ) );
+				dir = Path.GetDirectoryName( dir );
 			}
 			return dir;
 		}

@@ -1,0 +1,2 @@
+<%@ Control Language="C#" %>
+<i class="today"><%= DateTime.Today.ToString("yyyy-MM-dd") %></i>
