@@ -1,0 +1,3 @@
+-- Options of the new main database; runs in master.
+ALTER DATABASE [{Database}] SET RECOVERY SIMPLE
+GO
