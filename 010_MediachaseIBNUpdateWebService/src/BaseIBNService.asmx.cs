@@ -111,7 +111,7 @@ namespace Mediachase.IBN.UpdateWebService
 				SetPortalConnection(HttpContext.Current.Request.Url.Host);
 
 				string ibn_user = "userlight";
-				Mediachase.IBN.Business.UserLight UT = Mediachase.IBN.Business.Security.GetUser(UserName, UserPassword);
+				Mediachase.Ibn.UserLight UT = Mediachase.Ibn.Security.GetUser(UserName, UserPassword);
 
 				if (UT == null) 
 				{

@@ -1,0 +1,9 @@
+namespace Mediachase.IBN.Business
+{
+	public enum ListAction
+	{
+		Add,
+		Remove,
+		Set
+	}
+}

@@ -1,0 +1,1 @@
+<%@ WebService Language="c#" Codebehind="Document.asmx.cs" Class="Mediachase.IBN.UpdateWebService.Document" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="c#" Codebehind="Event.asmx.cs" Class="Mediachase.IBN.UpdateWebService.Event" %>
