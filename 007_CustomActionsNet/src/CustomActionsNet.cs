@@ -6,6 +6,10 @@ using System.ServiceProcess;
 
 #pragma warning disable CS1591, CS1572, CS1573, CS0465, CS0649, CS8981, MEN011
 
+internal struct HWND__
+{
+}
+
 internal class Module
 {
     [DllImport("C:\\WINDOWS\\system32\\MSI.DLL", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
@@ -84,6 +88,16 @@ namespace CustomActionsNet
 {
     public class SqlValidator
     {
+        public static void StartSqlService()
+        {
+            ServiceController service = new ServiceController("MSSQLSERVER");
+            if (service.Status == ServiceControllerStatus.Stopped)
+            {
+                service.Start();
+                service.WaitForStatus(ServiceControllerStatus.Running);
+            }
+        }
+
         /// <summary>
         /// Returns how far the check got: 0 = no connection, 1 = connected, 2 = version read, 3 =
         /// version parsed into the outputs, 4 = the named database exists. Any exception stops at
