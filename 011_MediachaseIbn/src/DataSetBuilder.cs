@@ -505,10 +505,7 @@ namespace Mediachase.Ibn
                 {
                     if (column.MDType == MetaDataType.DictionaryMultivalue || column.MDType == MetaDataType.EnumMultivalue)
                     {
-                        // Looks up the name with the class prefix still on, while AddMetaFields
-                        // created it without the prefix; when they differ, the lookup returns null
-                        // and the fill is skipped.
-                        DataTable dicttable = table.DataSet.Tables[column.Value + "Dictionary"];
+                        DataTable dicttable = table.DataSet.Tables[column.Value.Substring(column.Value.IndexOf('.') + 1) + "Dictionary"];
                         if (null != dicttable)
                         {
                             string sqlcommand = "SELECT t1.MetaDictionaryId [Key], Value, MetaObjectId ParentId FROM MetaMultiValueDictionary t1 INNER JOIN MetaDictionary t2 ON t1.MetaDictionaryId = t2.MetaDictionaryId INNER JOIN MetaKey t3 ON t1.MetaKey=t3.MetaKey WHERE t1.MetaKey IN ";

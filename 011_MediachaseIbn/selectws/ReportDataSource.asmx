@@ -1,0 +1,1 @@
+<%@ WebService Language="c#" Class="Mediachase.Ibn.ReportDataSource" %>
