@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ConvertCompany.Tests
@@ -45,9 +44,7 @@ namespace ConvertCompany.Tests
 		static void CreateDatabase(string name, string script)
 		{
 			Sql("master", "CREATE DATABASE [" + name + "]");
-			foreach(string batch in Regex.Split(File.ReadAllText(Path.Combine(Dir, script)), @"^\s*GO\s*$", RegexOptions.Multiline))
-				if(batch.Trim().Length > 0)
-					Sql(name, batch);
+			SqlStandIn.RunScript(name, File.ReadAllText(Path.Combine(Dir, script)));
 		}
 
 		static void CreateCompany(string main, string portal)

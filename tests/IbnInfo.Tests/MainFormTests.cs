@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml;
 using IBNInfo;
@@ -65,11 +64,8 @@ public class MainFormTests : IClassFixture<Screen>
 		{
 			connection.Open();
 			new SqlCommand("CREATE DATABASE [" + database + "]", connection).ExecuteNonQuery();
+			SqlStandIn.RunScript(database, File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(MainFormTests).Assembly.Location), "dbmain.sql")));
 			connection.ChangeDatabase(database);
-			string script = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(MainFormTests).Assembly.Location), "dbmain.sql"));
-			foreach (string batch in Regex.Split(script, @"^\s*GO\s*$", RegexOptions.Multiline))
-				if (batch.Trim().Length > 0)
-					new SqlCommand(batch, connection).ExecuteNonQuery();
 			foreach (string company in new[] { "alpha", "beta" })
 			{
 				SqlCommand insert = new SqlCommand("INSERT INTO COMPANIES (company_name, domain, db_name, app_id) VALUES (@name, @name, @db, @name)", connection);

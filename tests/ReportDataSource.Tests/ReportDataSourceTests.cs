@@ -76,42 +76,18 @@ INSERT INTO UserExtra (ObjectId, Department, Skills, HireDate) VALUES (2, 2, 2, 
 
 	public SelectWs()
 	{
-		Run( "master", "CREATE DATABASE [RdsMain]\nGO\nCREATE DATABASE [RdsPortal]" );
+		SqlStandIn.RunScript( "master", "CREATE DATABASE [RdsMain]\nGO\nCREATE DATABASE [RdsPortal]" );
 		string tools = Path.Combine( WebHost.RepoRoot, "006_IbnServer/install/tools/" );
-		Run( "RdsMain", File.ReadAllText( tools + "dbmain.sql" ) );
-		Run( "RdsMain", "INSERT INTO COMPANIES (company_name, domain, db_name, app_id) VALUES (N'Rds', N'" + Domain + "', N'RdsPortal', N'rds')" );
-		Run( "RdsPortal", File.ReadAllText( tools + "portal.sql" ) + "\nGO\n" + Data );
+		SqlStandIn.RunScript( "RdsMain", File.ReadAllText( tools + "dbmain.sql" ) );
+		SqlStandIn.RunScript( "RdsMain", "INSERT INTO COMPANIES (company_name, domain, db_name, app_id) VALUES (N'Rds', N'" + Domain + "', N'RdsPortal', N'rds')" );
+		SqlStandIn.RunScript( "RdsPortal", File.ReadAllText( tools + "portal.sql" ) + "\nGO\n" + Data );
 
-		Copy( Path.Combine( WebHost.RepoRoot, "011_MediachaseIbn/selectws" ), _dir );
+		WebHost.CopyFolder( Path.Combine( WebHost.RepoRoot, "011_MediachaseIbn/selectws" ), _dir );
 		string config = Path.Combine( _dir, "web.config" );
 		File.WriteAllText( config, Regex.Replace( File.ReadAllText( config ), "(key=\"ConnectionString\" value=\")[^\"]*", "${1}" + SqlStandIn.ConnectionString( "RdsMain" ) ) );
 		_host = new WebHost( _dir );
 		Client.Url = _host.BaseUrl + "ReportDataSource.asmx";
 		Client.HostName = Domain;
-	}
-
-	static void Run( string database, string script )
-	{
-		using( SqlConnection con = new SqlConnection( SqlStandIn.ConnectionString( database ) ) )
-		{
-			con.Open();
-			foreach( string batch in Regex.Split( script, @"^\s*GO\s*$", RegexOptions.Multiline ) )
-			{
-				if( batch.Trim().Length > 0 )
-				{
-					new SqlCommand( batch, con ).ExecuteNonQuery();
-				}
-			}
-		}
-	}
-
-	static void Copy( string from, string to )
-	{
-		Directory.CreateDirectory( to );
-		foreach( string file in Directory.GetFiles( from ) )
-			File.Copy( file, Path.Combine( to, Path.GetFileName( file ) ) );
-		foreach( string dir in Directory.GetDirectories( from ) )
-			Copy( dir, Path.Combine( to, Path.GetFileName( dir ) ) );
 	}
 
 	public void Dispose()

@@ -32,22 +32,25 @@ public static class SqlStandIn
 		return string.Format("Data Source=127.0.0.1,{0};Initial Catalog={1};User ID=sa;Password=sa;Pooling=false;Connect Timeout=30", Port, database);
 	}
 
-	static string RepoRoot()
+	/// <summary>
+	/// Runs a script on the database, batch by batch, split at its GO lines as the programs do.
+	/// </summary>
+	public static void RunScript(string database, string script)
 	{
-		foreach (string start in new string[] { Path.GetDirectoryName(typeof(SqlStandIn).Assembly.Location), AppDomain.CurrentDomain.BaseDirectory, Environment.CurrentDirectory })
+		using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(ConnectionString(database)))
 		{
-			for (DirectoryInfo dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+			connection.Open();
+			foreach (string batch in Regex.Split(script, @"^\s*GO\s*$", RegexOptions.Multiline))
 			{
-				if (File.Exists(Path.Combine(dir.FullName, "IBN.slnx")))
-					return dir.FullName;
+				if (batch.Trim().Length > 0)
+					new System.Data.SqlClient.SqlCommand(batch, connection).ExecuteNonQuery();
 			}
 		}
-		throw new InvalidOperationException("IBN.slnx not found above the test assembly");
 	}
 
 	static void Start()
 	{
-		string script = Path.Combine(RepoRoot(), "stubs", "sqlserver", "sqlserver.py");
+		string script = Path.Combine(WebHost.RepoRoot, "stubs", "sqlserver", "sqlserver.py");
 		dataDir = Path.Combine(Path.GetTempPath(), "sqlstandin-" + Guid.NewGuid().ToString("N"));
 		ProcessStartInfo info = new ProcessStartInfo("python3", string.Format("\"{0}\" --port 0 --data \"{1}\" --exit-with-stdin", script, dataDir));
 		info.UseShellExecute = false;

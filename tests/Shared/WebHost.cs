@@ -59,6 +59,19 @@ public sealed class WebHost : IDisposable
 		}
 	}
 
+	/// <summary>
+	/// Copies a folder with everything below it.
+	/// </summary>
+	public static void CopyFolder( string from, string to )
+	{
+		foreach( string file in Directory.GetFiles( from, "*", SearchOption.AllDirectories ) )
+		{
+			string target = to + file.Substring( from.Length );
+			Directory.CreateDirectory( Path.GetDirectoryName( target ) );
+			File.Copy( file, target );
+		}
+	}
+
 	public static int FreePort()
 	{
 		TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );

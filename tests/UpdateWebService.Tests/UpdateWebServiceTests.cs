@@ -24,36 +24,21 @@ public sealed class UpdateWs : IDisposable
 
 	public UpdateWs()
 	{
-		Run( "master", "CREATE DATABASE [UwsMain]\nGO\nCREATE DATABASE [UwsPortal]" );
+		SqlStandIn.RunScript( "master", "CREATE DATABASE [UwsMain]\nGO\nCREATE DATABASE [UwsPortal]" );
 		string tools = Path.Combine( WebHost.RepoRoot, "006_IbnServer/install/tools/" );
-		Run( "UwsMain", File.ReadAllText( tools + "dbmain.sql" ) );
-		Run( "UwsMain", "INSERT INTO COMPANIES (company_name, domain, db_name, app_id) VALUES (N'Uws', N'" + Domain + "', N'UwsPortal', N'uws')" );
-		Run( "UwsPortal", File.ReadAllText( tools + "portal.sql" ) + @"
+		SqlStandIn.RunScript( "UwsMain", File.ReadAllText( tools + "dbmain.sql" ) );
+		SqlStandIn.RunScript( "UwsMain", "INSERT INTO COMPANIES (company_name, domain, db_name, app_id) VALUES (N'Uws', N'" + Domain + "', N'UwsPortal', N'uws')" );
+		SqlStandIn.RunScript( "UwsPortal", File.ReadAllText( tools + "portal.sql" ) + @"
 GO
 INSERT INTO Users (Login, Password, IsActive) VALUES (N'alice', N'pw1', 1)
 INSERT INTO Users (Login, Password, IsActive) VALUES (N'bob', N'pw2', 1)
 INSERT INTO UserPreferences (UserId, TimeZoneId, LanguageId) VALUES (1, 1, 1)
 INSERT INTO UserPreferences (UserId, TimeZoneId, LanguageId) VALUES (2, 1, 1)" );
 
-		Copy( Path.Combine( WebHost.RepoRoot, "010_MediachaseIBNUpdateWebService/updatews" ), _dir );
+		WebHost.CopyFolder( Path.Combine( WebHost.RepoRoot, "010_MediachaseIBNUpdateWebService/updatews" ), _dir );
 		string config = Path.Combine( _dir, "web.config" );
 		File.WriteAllText( config, Regex.Replace( File.ReadAllText( config ), "(key=\"ConnectionString\" value=\")[^\"]*", "${1}" + SqlStandIn.ConnectionString( "UwsMain" ) ) );
 		_host = new WebHost( _dir );
-	}
-
-	public static void Run( string database, string script )
-	{
-		using( SqlConnection con = new SqlConnection( SqlStandIn.ConnectionString( database ) ) )
-		{
-			con.Open();
-			foreach( string batch in Regex.Split( script, @"^\s*GO\s*$", RegexOptions.Multiline ) )
-			{
-				if( batch.Trim().Length > 0 )
-				{
-					new SqlCommand( batch, con ).ExecuteNonQuery();
-				}
-			}
-		}
 	}
 
 	/// <summary>
@@ -119,15 +104,6 @@ INSERT INTO UserPreferences (UserId, TimeZoneId, LanguageId) VALUES (2, 1, 1)" )
 		}
 		XElement result = reply.Descendants( XName.Get( method + "Result", Ns ) ).FirstOrDefault();
 		return result == null ? null : result.Value;
-	}
-
-	static void Copy( string from, string to )
-	{
-		Directory.CreateDirectory( to );
-		foreach( string file in Directory.GetFiles( from ) )
-			File.Copy( file, Path.Combine( to, Path.GetFileName( file ) ) );
-		foreach( string dir in Directory.GetDirectories( from ) )
-			Copy( dir, Path.Combine( to, Path.GetFileName( dir ) ) );
 	}
 
 	public void Dispose()
@@ -266,7 +242,7 @@ public class UpdateWebServiceTests : IClassFixture<UpdateWs>
 	public void DeleteRemovesTheTimesheetsOnlyWhenAsked( string service, int type )
 	{
 		int kept = Create( service ), dropped = Create( service );
-		UpdateWs.Run( "UwsPortal", string.Format( "INSERT INTO Timesheets (ObjectTypeId, ObjectId, UserId, StartDate, Minutes) VALUES ({0}, {1}, 1, '2026-03-01', 60)\n"
+		SqlStandIn.RunScript( "UwsPortal", string.Format( "INSERT INTO Timesheets (ObjectTypeId, ObjectId, UserId, StartDate, Minutes) VALUES ({0}, {1}, 1, '2026-03-01', 60)\n"
 			+ "INSERT INTO Timesheets (ObjectTypeId, ObjectId, UserId, StartDate, Minutes) VALUES ({0}, {2}, 1, '2026-03-01', 30)", type, kept, dropped ) );
 		string row = "SELECT Title FROM " + service + "s WHERE " + service + "Id=@Id";
 		string timesheets = "SELECT Minutes FROM Timesheets WHERE ObjectTypeId=" + type + " AND ObjectId=@Id";

@@ -19,13 +19,7 @@ public sealed class ExampleApp : IDisposable
 
 	public ExampleApp()
 	{
-		string src = Path.Combine( WebHost.RepoRoot, "examples/WebSaltatoryControl" );
-		foreach( string file in Directory.GetFiles( src, "*", SearchOption.AllDirectories ) )
-		{
-			string target = Dir + file.Substring( src.Length );
-			Directory.CreateDirectory( Path.GetDirectoryName( target ) );
-			File.Copy( file, target );
-		}
+		WebHost.CopyFolder( Path.Combine( WebHost.RepoRoot, "examples/WebSaltatoryControl" ), Dir );
 		Directory.CreateDirectory( Path.Combine( Dir, "bin" ) );
 		File.Copy( typeof( PageView ).Assembly.Location, Path.Combine( Dir, "bin/Mediachase.WebSaltatoryControl.dll" ), true );
 		Host = new WebHost( Dir );
