@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 
 using CustomActionsNet;
 
@@ -30,6 +31,11 @@ namespace SqlValidate
 				foreach(IntPtr p in strings)
 					Marshal.FreeHGlobal(p);
 			}
+
+			// The installer's StartSqlService entry point.
+			Console.WriteLine("MSSQLSERVER {0}", new ServiceController("MSSQLSERVER").Status);
+			SqlValidator.StartSqlService();
+			Console.WriteLine("MSSQLSERVER {0}", new ServiceController("MSSQLSERVER").Status);
 			return 0;
 		}
 	}

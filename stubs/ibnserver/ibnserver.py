@@ -1,11 +1,11 @@
 #!/usr/bin/env python3
-"""Plain stand-in for the IBN messaging server behind the pipe \\\\.\\pipe\\NAME.
+"""Plain stand-in for the IBN messaging server behind the pipe \\\\.\\pipe\\IBNServer41.
 
-Listens on the Unix seqpacket socket DIR/NAME (the folder stubs/kernel32 maps the pipe to),
+Listens on the Unix seqpacket socket DIR/IBNServer41 (the folder stubs/kernel32 maps the pipe to),
 decodes each packet as MCmWebClass builds it (int 1, int command, int payload length, then the
 int values and the UTF-16 text), prints one line per command (and appends it to --log) and
 answers with the 4-byte command code so TransactNamedPipe succeeds.
-Usage: ibnserver.py --dir DIR [--name IBNServer41] [--log FILE]
+Usage: ibnserver.py --dir DIR [--log FILE]
 """
 import argparse
 import os
@@ -50,10 +50,9 @@ def serve(conn, log, lock):
 def main():
     p = argparse.ArgumentParser()
     p.add_argument("--dir", default=os.environ.get("IBN_PIPE_DIR", "/tmp"))
-    p.add_argument("--name", default="IBNServer41")
     p.add_argument("--log")
     a = p.parse_args()
-    path = os.path.join(a.dir, a.name)
+    path = os.path.join(a.dir, "IBNServer41")
     if os.path.exists(path):
         os.unlink(path)
     s = socket.socket(socket.AF_UNIX, socket.SOCK_SEQPACKET)

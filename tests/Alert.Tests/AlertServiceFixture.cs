@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
@@ -27,15 +25,13 @@ public class AlertServiceFixture : IDisposable
 	public AlertServiceFixture()
 	{
 		string bin = Path.GetDirectoryName( typeof( AlertServiceFixture ).Assembly.Location ), service = Path.Combine( Folder, "service" );
-		string root = bin;
-		while( !Directory.Exists( Path.Combine( root, "stubs" ) ) )
-			root = Path.GetDirectoryName( root );
+		string root = WebHost.RepoRoot;
 		Directory.CreateDirectory( service );
 		Directory.CreateDirectory( TempDir );
 		foreach( string name in new string[] { "AlertService.exe", "Mediachase.Alert.Service.dll", "IBN_SERVER_ASPNET.dll", "IBN_SERVER_ASPNET.dll.config", "libkernel32.so" } )
 			File.Copy( Path.Combine( bin, name ), Path.Combine( service, name ) );
 
-		int smtpPort = FreePort(), servicePort = FreePort();
+		int smtpPort = WebHost.FreePort(), servicePort = WebHost.FreePort();
 		XmlDocument config = new XmlDocument();
 		config.Load( Path.Combine( bin, "AlertService.exe.config" ) );
 		config.SelectSingleNode( "/configuration/EmailAlertProvider/SmtpPort/@value" ).Value = smtpPort.ToString();
@@ -52,15 +48,6 @@ public class AlertServiceFixture : IDisposable
 			ChannelServices.RegisterChannel( new TcpClientChannel(), false );
 		Service = (IAlertService) Activator.GetObject( typeof( IAlertService ),
 			string.Format( "tcp://127.0.0.1:{0}/AlertService.rem", servicePort ) );
-	}
-
-	static int FreePort()
-	{
-		TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
-		listener.Start();
-		int port = ( (IPEndPoint) listener.LocalEndpoint ).Port;
-		listener.Stop();
-		return port;
 	}
 
 	void Start( string program, string arguments )

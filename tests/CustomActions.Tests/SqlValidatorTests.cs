@@ -1,6 +1,7 @@
+using System;
 using System.Data.SqlClient;
-using System.Net;
-using System.Net.Sockets;
+using System.IO;
+using System.ServiceProcess;
 using CustomActionsNet;
 using Xunit;
 
@@ -48,14 +49,20 @@ namespace CustomActions.Tests
 		}
 
 		[Fact]
+		public void StartSqlServiceStartsAStoppedServer()
+		{
+			string scm = Path.Combine(Path.GetTempPath(), "scm-" + Guid.NewGuid().ToString("N"));
+			Environment.SetEnvironmentVariable("SCM_DIR", scm);
+			SqlValidator.StartSqlService();
+			Assert.Equal(ServiceControllerStatus.Running, new ServiceController("MSSQLSERVER").Status);
+			Directory.Delete(scm, true);
+		}
+
+		[Fact]
 		public void NoServerListeningGivesStage0()
 		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
 			int major, minor, build;
-			Assert.Equal(0, Validate("127.0.0.1," + port, "master", out major, out minor, out build));
+			Assert.Equal(0, Validate("127.0.0.1," + WebHost.FreePort(), "master", out major, out minor, out build));
 			Assert.Equal(-1, major);
 		}
 	}

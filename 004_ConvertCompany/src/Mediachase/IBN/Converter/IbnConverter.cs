@@ -37,24 +37,20 @@ namespace Mediachase.Ibn.Converter
 			string[] mainTables = ReadTables(_mainTablesFileName);
 			string[] portalTables = ReadTables(_portalTablesFileName);
 
-			if(!Report(string.Format("Reading portal databases of companies {0} and {1}", sourceCompanyId, targetCompanyId)))
-				return;
+			Report(string.Format("Reading portal databases of companies {0} and {1}", sourceCompanyId, targetCompanyId));
 			string sourcePortal = GetPortalConnectionString(_sourceConnectionString, sourceCompanyId);
 			string targetPortal = GetPortalConnectionString(_targetConnectionString, targetCompanyId);
 
-			if(!CopyTables(_sourceConnectionString, _targetConnectionString, mainTables, true, sourceCompanyId, targetCompanyId))
-				return;
-			if(!CopyTables(sourcePortal, targetPortal, portalTables, false, sourceCompanyId, targetCompanyId))
-				return;
+			CopyTables(_sourceConnectionString, _targetConnectionString, mainTables, true, sourceCompanyId, targetCompanyId);
+			CopyTables(sourcePortal, targetPortal, portalTables, false, sourceCompanyId, targetCompanyId);
 			Report("Conversion completed");
 		}
 
-		private bool Report(string message)
+		private void Report(string message)
 		{
 			bool cancel = false;
 			if(Progress != null)
 				Progress(message, ref cancel);
-			return !cancel;
 		}
 
 		private static string[] ReadTables(string fileName)
@@ -93,7 +89,7 @@ namespace Mediachase.Ibn.Converter
 			return builder.ConnectionString;
 		}
 
-		private bool CopyTables(string sourceConnectionString, string targetConnectionString, string[] tables, bool byCompany, int sourceCompanyId, int targetCompanyId)
+		private void CopyTables(string sourceConnectionString, string targetConnectionString, string[] tables, bool byCompany, int sourceCompanyId, int targetCompanyId)
 		{
 			using(SqlConnection source = new SqlConnection(sourceConnectionString))
 			using(SqlConnection target = new SqlConnection(targetConnectionString))
@@ -105,8 +101,7 @@ namespace Mediachase.Ibn.Converter
 					string name = "[" + table.Replace("]", "]]") + "]";
 					string filter = byCompany ? " WHERE company_id = @company_id" : "";
 
-					if(!Report(string.Format("Copying {0} from {1} to {2}", table, source.Database, target.Database)))
-						return false;
+					Report(string.Format("Copying {0} from {1} to {2}", table, source.Database, target.Database));
 
 					SqlCommand delete = CreateCommand("DELETE FROM " + name + filter, target);
 					if(byCompany)
@@ -165,11 +160,9 @@ namespace Mediachase.Ibn.Converter
 						if(identity && !byCompany)
 							CreateCommand("SET IDENTITY_INSERT " + name + " OFF", target).ExecuteNonQuery();
 					}
-					if(!Report(string.Format("{0} rows of {1} copied", rows, table)))
-						return false;
+					Report(string.Format("{0} rows of {1} copied", rows, table));
 				}
 			}
-			return true;
 		}
 
 		private byte[] ReadBinary(SqlDataReader reader, int column)
