@@ -171,19 +171,22 @@ namespace System.DirectoryServices
 
 		internal static XmlElement Child(XmlElement parent, string name)
 		{
-			foreach (XmlNode node in parent.ChildNodes)
-			{
-				if (node.Name == "entry" && string.Compare(((XmlElement)node).GetAttribute("name"), name, true) == 0)
-					return (XmlElement)node;
-			}
-			return null;
+			return Named(parent, "entry", name);
 		}
 
 		internal static XmlElement Property(XmlElement entry, string name)
 		{
-			foreach (XmlNode node in entry.ChildNodes)
+			return Named(entry, "property", name);
+		}
+
+		/// <summary>
+		/// The first child element of that kind whose name attribute matches, ignoring case.
+		/// </summary>
+		private static XmlElement Named(XmlElement parent, string kind, string name)
+		{
+			foreach (XmlNode node in parent.ChildNodes)
 			{
-				if (node.Name == "property" && string.Compare(((XmlElement)node).GetAttribute("name"), name, true) == 0)
+				if (node.Name == kind && string.Compare(((XmlElement)node).GetAttribute("name"), name, true) == 0)
 					return (XmlElement)node;
 			}
 			return null;

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml;
 using Xunit;
@@ -70,10 +71,7 @@ namespace IbnServer.Tests
 				CopyInstall();
 			string[] args = { "/act:install", "/id:" + InstallDir, "/td:" + m_Dir, "/s:" + Login.DataSource, "/db:" + m_Database,
 				"/u:" + Login.UserID, "/p:" + Login.Password, "/pi:secret", "/cn:Acme", "/dom:acme.test", "/lng:en-US", "/e:Standard", "/reg:true" };
-			string[] all = new string[args.Length + options.Length];
-			args.CopyTo(all, 0);
-			options.CopyTo(all, args.Length);
-			return Run(out output, all);
+			return Run(out output, args.Concat(options).ToArray());
 		}
 
 		static object Scalar(string database, string text, string name, object value)
@@ -117,6 +115,8 @@ namespace IbnServer.Tests
 			string output;
 			Assert.Equal(0, Install(out output, "/nu:1", "/asp:true", "/im:true", "/smtp:127.0.0.1"));
 			Assert.Contains("*** OK ***", output);
+			foreach (string script in new string[] { "create_user", "options", "dbmain", "dbmain_data" })
+				Assert.Contains(string.Format("Executing SQL script '{0}\\tools\\{1}.sql'...\nOK.", InstallDir, script), output);
 
 			XmlNode root = Metabase().SelectSingleNode("/metabase/entry[@name='W3SVC']/entry[@name='1']/entry[@name='ROOT']");
 			string web = InstallDir + "\\Web";
@@ -138,6 +138,11 @@ namespace IbnServer.Tests
 			Assert.Equal(m_Database, values.SelectSingleNode("/values/value[@name='MC_SQL_DATABASE']").InnerText);
 			Assert.Equal("1", values.SelectSingleNode("/values/value[@name='MC_WEB_SERVER_NUMBER']").InnerText);
 			Assert.Equal("127.0.0.1", ConfigValue(InstallDir + "/Services/AlertService.exe.config", "/configuration/EmailAlertProvider/SmtpServer/@value"));
+			Assert.Equal(m_Dir, ConfigValue(InstallDir + "/Services/AlertService.exe.config", "/configuration/EmailAlertProvider/TempDir/@value"));
+			string connection = string.Format("Data source={0};Initial catalog={1};User ID=IBN;Password=secret", Login.DataSource, m_Database);
+			Assert.Equal(connection, ConfigValue(InstallDir + "/Web/root/web.config", "/configuration/appSettings/add[@key='ConnectionString']/@value"));
+			Assert.Equal(connection, ConfigValue(InstallDir + "/Web/portal/bin/ScheduleService.exe.config", "/configuration/appSettings/add[@key='ConnectionString']/@value"));
+			Assert.Equal(m_Dir, ConfigValue(InstallDir + "/Web/portal/web.config", "/configuration/Mediachase.FileUploader.McHttpModule/httpFile/@TempStoragePath"));
 
 			string portal = (string)Scalar(m_Database, "SELECT db_name FROM COMPANIES WHERE domain = @domain", "@domain", "acme.test");
 			Assert.Equal(web + "\\imdownload\\" + portal, Property(root.SelectSingleNode(string.Format("entry[@name='imdownload']/entry[@name='{0}']", portal)), "Path"));
@@ -171,6 +176,7 @@ namespace IbnServer.Tests
 			Assert.Contains("Creating IIS web site #2: 'IBN 4.1'...\nOK.", output);
 			Assert.Contains("Deleting IIS virtual directory 'updatews'...\nOK.", output);
 			Assert.Contains("Deleting IIS web site #2: 'IBN 4.1'...\nOK.", output);
+			Assert.Contains(string.Format("Deleting SQL database '{0}'...\nOK.", m_Database), output);
 			Assert.Null(Metabase().SelectSingleNode("/metabase/entry[@name='W3SVC']/entry[@name='2']"));
 			Assert.Equal(0, Convert.ToInt32(Scalar("master", "SELECT COUNT(*) FROM sysdatabases WHERE name = @name", "@name", m_Database)));
 		}
