@@ -287,9 +287,10 @@ namespace Mediachase.Ibn
             if (tableinfo.HasMetaDataExtension)
             {
                 #region ClearMetaData
-                // Rebuilds the name table from non-metadata columns only, so reloading gives the
+                // Rebuilds the name tables from non-metadata columns only, so reloading gives the
                 // same unique names as the first load.
                 tableinfo.ColumnNames.Clear();
+                tableinfo.MetaFieldNames.Clear();
                 // The index advances only when nothing is removed, because RemoveAt shifts the
                 // next column into position i.
                 for (int i = 0; i < tableinfo.Columns.Count; )

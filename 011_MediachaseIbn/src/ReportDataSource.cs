@@ -202,9 +202,8 @@ namespace Mediachase.Ibn
 						if (de.Level == DeepLevel.None) throw new ArgumentException("Invalid argument!", "Deep value");
 						retVal.Deeps.Add(de);
 						// Uses the enum's numeric values: FullInfo (2) gives Info (1), Info (1)
-						// gives None (0). MetaField (4) minus one matches no member, so GetName
-						// returns null.
-						string applyDeeplevel = Enum.GetName(typeof(DeepLevel), (int)de.Level - 1);
+						// gives None (0); MetaField (4) gives FullInfo.
+						string applyDeeplevel = de.Level == DeepLevel.MetaField ? DeepLevel.FullInfo.ToString() : Enum.GetName(typeof(DeepLevel), (int)de.Level - 1);
 						if (level != 0)
 						{
 							foreach (DataTableInfo dti in rootDataTableInfo.ChildTables)
@@ -218,7 +217,7 @@ namespace Mediachase.Ibn
 				else
 				{
 				// List form, for example "info(Task, Project);fullinfo(Issue)", gives one
-				// DeepElement per comma-separated table name; names are not trimmed.
+				// DeepElement per comma-separated table name.
 				Regex r = new Regex(@"(?<mode>info|fullinfo|metafield|none)\((?<value>[\x20\w,]*)\);?", RegexOptions.IgnoreCase);
 				foreach (Match m in r.Matches(firstDeepValue))
 				{
@@ -228,7 +227,7 @@ namespace Mediachase.Ibn
 					string[] array = value.Split(split.ToCharArray());
 					foreach (string item in array)
 					{
-						retVal.Deeps.Add(new DeepElement(item, (DeepLevel)Enum.Parse(typeof(DeepLevel), mode,true)));
+						retVal.Deeps.Add(new DeepElement(item.Trim(), (DeepLevel)Enum.Parse(typeof(DeepLevel), mode,true)));
 					}
 				}
 				}

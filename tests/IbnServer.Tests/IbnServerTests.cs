@@ -166,7 +166,7 @@ namespace IbnServer.Tests
 		}
 
 		[Fact]
-		public void AFailedStepAfterTheWebRollsBackTheSiteAndTheDatabase()
+		public void AFailedStepAfterTheWebRollsBackWhatTheInstallCreated()
 		{
 			string output;
 			CopyInstall();
@@ -178,6 +178,15 @@ namespace IbnServer.Tests
 			Assert.Contains("Deleting IIS web site #2: 'IBN 4.1'...\nOK.", output);
 			Assert.Contains(string.Format("Deleting SQL database '{0}'...\nOK.", m_Database), output);
 			Assert.Null(Metabase().SelectSingleNode("/metabase/entry[@name='W3SVC']/entry[@name='2']"));
+			Assert.Equal(0, Convert.ToInt32(Scalar("master", "SELECT COUNT(*) FROM sysdatabases WHERE name = @name", "@name", m_Database)));
+
+			// A reused site stays; only what this run added under its ROOT goes.
+			Assert.Equal(10020 & 0xFF, Install(out output, "/nu:1"));
+			Assert.Contains("Configuring IIS web site #1: 'IBN 4.1'...\nOK.", output);
+			Assert.DoesNotContain("Deleting IIS web site", output);
+			XmlNode root = Metabase().SelectSingleNode("/metabase/entry[@name='W3SVC']/entry[@name='1']/entry[@name='ROOT']");
+			Assert.NotNull(root);
+			Assert.Equal(0, root.SelectNodes("entry").Count);
 			Assert.Equal(0, Convert.ToInt32(Scalar("master", "SELECT COUNT(*) FROM sysdatabases WHERE name = @name", "@name", m_Database)));
 		}
 

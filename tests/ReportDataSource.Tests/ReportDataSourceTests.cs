@@ -157,6 +157,13 @@ public class ReportDataSourceTests : IClassFixture<SelectWs>
 		Assert.Equal( new[] { "bob@rds" }, Column( dld.Tables["Users"], "Email" ) );
 		Assert.Equal( new[] { "1" }, Column( dld.Tables["Preferences"], "TimeZoneId" ) );
 		Assert.Equal( new string[] { null }, Column( dld.Tables["Preferences"], "LanguageId" ) );
+
+		DataSet dldMeta = Get( "Login = 'alice'", "DLD1metafield" );
+		Assert.Equal( new[] { "Sales" }, Column( dldMeta.Tables["Users"], "Department" ) );
+		Assert.Equal( new[] { "C#", "SQL" }, Column( dldMeta.Tables["SkillsDictionary"], "Value" ).OrderBy( v => v ) );
+		Assert.Equal( new[] { "1" }, Column( dldMeta.Tables["Preferences"], "LanguageId" ) );
+
+		Assert.Equal( new[] { "1" }, Column( Get( "Login = 'bob'", "fullinfo(Users, Preferences)" ).Tables["Preferences"], "LanguageId" ) );
 	}
 
 	[Fact]
@@ -168,6 +175,22 @@ public class ReportDataSourceTests : IClassFixture<SelectWs>
 		Assert.Equal( new[] { "2" }, Column( ds.Tables["SkillsDictionary"], "ParentId" ) );
 
 		Assert.Equal( new[] { "C#", "SQL" }, Column( Get( "Department = 'Sales'", "" ).Tables["SkillsDictionary"], "Value" ).OrderBy( v => v ) );
+	}
+
+	[Fact]
+	public void ASecondBuilderOverTheSameTableInfoLoadsTheMetaFieldsAgain()
+	{
+		Mediachase.MetaDataPlus.MetaDataContext.ConnectionString = SqlStandIn.ConnectionString( "RdsPortal" );
+		DataTableInfo users = new UsersEntryPointModule().GetRootTableInfo( "Users" );
+		DataSet schema = new DataSet();
+		using (Stream stream = typeof( UsersEntryPointModule ).Assembly.GetManifestResourceStream( "UsersEntryPointModule.xsd" ))
+			schema.ReadXmlSchema( stream );
+		foreach (int pass in new[] { 1, 2 })
+		{
+			DataSet ds = new DataSetBuilder( users, schema, Mediachase.MetaDataPlus.MetaDataContext.ConnectionString ).FillDataSet();
+			Assert.Equal( new[] { "Sales", "Support", null }, Column( ds.Tables["Users"], "Department" ) );
+			Assert.Equal( 3, ds.Tables["SkillsDictionary"].Rows.Count );
+		}
 	}
 
 	[Fact]

@@ -456,9 +456,6 @@ namespace IbnServer
 					deRoot = new DirectoryEntry(string.Format("IIS://localhost/W3SVC/{0}/ROOT", Settings.WebServerNumber));
 					IisCreateDefaultApp(deRoot, Settings.InstallDirWeb + @"\root", Settings.WebServerName, 2, true, false);
 					deRoot.CommitChanges();
-					// When an existing site is reused, it is still recorded as WebServer. On
-					// rollback, DeleteWebServer then removes that existing site as well.
-					ActionAdd(McIbnAction.WebServer);
 					LogWriteOk();
 				}
 				catch
