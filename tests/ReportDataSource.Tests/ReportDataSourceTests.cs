@@ -185,7 +185,7 @@ public class ReportDataSourceTests : IClassFixture<SelectWs>
 		DataSet schema = new DataSet();
 		using (Stream stream = typeof( UsersEntryPointModule ).Assembly.GetManifestResourceStream( "UsersEntryPointModule.xsd" ))
 			schema.ReadXmlSchema( stream );
-		foreach (int pass in new[] { 1, 2 })
+		for (int pass = 0; pass < 2; pass++)
 		{
 			DataSet ds = new DataSetBuilder( users, schema, Mediachase.MetaDataPlus.MetaDataContext.ConnectionString ).FillDataSet();
 			Assert.Equal( new[] { "Sales", "Support", null }, Column( ds.Tables["Users"], "Department" ) );
