@@ -94,7 +94,7 @@ namespace CustomActionsNet
             if (service.Status == ServiceControllerStatus.Stopped)
             {
                 service.Start();
-                service.WaitForStatus(ServiceControllerStatus.Running);
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(2));
             }
         }
 

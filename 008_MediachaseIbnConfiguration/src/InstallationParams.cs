@@ -246,9 +246,8 @@ namespace Mediachase.Ibn.Configuration
 		{
 			try
 			{
-				// The key handle is never closed here.
-				RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath);
-				return (string)key.GetValue(valueName);
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath))
+					return (string)key.GetValue(valueName);
 			}
 			catch
 			{

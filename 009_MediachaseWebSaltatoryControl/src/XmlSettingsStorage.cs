@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Collections;
+using System.Runtime.CompilerServices;
 
 namespace Mediachase.WebSaltatoryControl
 {
@@ -40,9 +41,9 @@ namespace Mediachase.WebSaltatoryControl
 			if (_filePath != String.Empty)
 			{
 				string filePath = _filePath;
-				// A path not found as given is treated as virtual and mapped through the owner
-				// page, for example a path starting with "~/".
-				if (!File.Exists(filePath))
+				// A path whose folder is not found as given is treated as virtual and mapped
+				// through the owner page, for example a path starting with "~/".
+				if (!Directory.Exists(Path.GetDirectoryName(filePath)))
 				{
 					filePath = currentPage.OwnerPage.MapPath(filePath);
 				}
@@ -74,6 +75,7 @@ namespace Mediachase.WebSaltatoryControl
 			return (ControlData[])settingList.ToArray(typeof(ControlData));
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Save(PageView currentPage, string controlPlaceId, ControlData[] data)
 		{
 			if (_filePath != String.Empty)
@@ -81,9 +83,9 @@ namespace Mediachase.WebSaltatoryControl
 				//Find File Path
 				string filePath = _filePath;
 
-				// Mapping happens only when the path does not exist yet, so a physical path to a
-				// file that does not exist yet is also passed to MapPath.
-				if (!File.Exists(filePath))
+				// Mapping happens only when the path's folder does not exist as given, so a
+				// physical path to a file that does not exist yet is kept.
+				if (!Directory.Exists(Path.GetDirectoryName(filePath)))
 				{
 					filePath = currentPage.OwnerPage.MapPath(filePath);
 				}
@@ -152,7 +154,8 @@ namespace Mediachase.WebSaltatoryControl
 
 				nodePage.AppendChild(nodeControlPlace);
 				
-				// The whole file is rewritten, with no locking between concurrent saves.
+				// The whole file is rewritten; saves through this storage, one per application, run
+				// one at a time.
 				doc.Save(filePath);
 			}
 		}

@@ -188,7 +188,9 @@ namespace Mediachase.Ibn
 					// parse deeps 
 					string deepPattern = @"(?<type>DL[D]?)(?<level>[0-9]|[nN])(?<mode>info|fullinfo|metafield|none)"; 
 					string deeptype = Regex.Match(firstDeepValue, deepPattern, RegexOptions.IgnoreCase).Groups["type"].Value;
-					int level = int.Parse(Regex.Match(firstDeepValue, deepPattern, RegexOptions.IgnoreCase).Groups["level"].Value); ;
+					// The level letter n or N gives every level below the root.
+					string levelValue = Regex.Match(firstDeepValue, deepPattern, RegexOptions.IgnoreCase).Groups["level"].Value;
+					int level = levelValue.ToUpper() == "N" ? int.MaxValue : int.Parse(levelValue);
 					string mode = Regex.Match(firstDeepValue, deepPattern, RegexOptions.IgnoreCase).Groups["mode"].Value;
 					if (deeptype.ToUpper()=="DL")
 					{

@@ -13,7 +13,8 @@ namespace Mediachase.Ibn
 	} 
 
 	/// <summary>
-	/// Values are treated as ordered: the DLD deep form derives a child level by subtracting one.
+	/// Values are treated as ordered: the DLD deep form derives a child level by subtracting one,
+	/// except below MetaField, which gives FullInfo.
 	/// </summary>
 	public enum DeepLevel 
 	{ 

@@ -49,10 +49,15 @@ namespace System.ServiceProcess
 			File.WriteAllText(FileName, ServiceControllerStatus.Running.ToString());
 		}
 
-		public void WaitForStatus(ServiceControllerStatus desiredStatus)
+		public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
 		{
+			DateTime end = DateTime.Now + timeout;
 			while (Status != desiredStatus)
+			{
+				if (DateTime.Now > end)
+					throw new TimeoutException("The service did not reach " + desiredStatus + " in time.");
 				Thread.Sleep(250);
+			}
 		}
 	}
 }

@@ -33,4 +33,11 @@ public class EmailAlertProviderCfgTests
 		Assert.StartsWith( "Can't read configuration section", e.Message );
 		Assert.NotNull( e.InnerException );
 	}
+
+	[Fact]
+	public void MessageWithoutAConfiguredPortUsesTheSmtpPort()
+	{
+		// The test assembly's App.config gives the section without SmtpPort.
+		Assert.Equal( 25, new EmailAlertMessage().SmtpPort );
+	}
 }

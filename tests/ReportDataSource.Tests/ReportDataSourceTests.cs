@@ -164,6 +164,7 @@ public class ReportDataSourceTests : IClassFixture<SelectWs>
 		Assert.Equal( new[] { "1" }, Column( dldMeta.Tables["Preferences"], "LanguageId" ) );
 
 		Assert.Equal( new[] { "1" }, Column( Get( "Login = 'bob'", "fullinfo(Users, Preferences)" ).Tables["Preferences"], "LanguageId" ) );
+		Assert.Equal( new[] { "1" }, Column( Get( "Login = 'bob'", "DLnfullinfo" ).Tables["Preferences"], "LanguageId" ) );
 	}
 
 	[Fact]

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Xml;
 using System.Web.UI;
 using Mediachase.WebSaltatoryControl;
@@ -45,5 +47,24 @@ public class PageViewTests
 		view.CustomizeEnabled = true;
 		Assert.Equal( 1, raised );
 		Assert.True( view.IsChanged );
+	}
+
+	[Fact]
+	public void XmlStorageKeepsAPhysicalPathWhoseFileIsNotCreatedYet()
+	{
+		string dir = Path.Combine( Path.GetTempPath(), "wsc-" + Guid.NewGuid().ToString( "N" ) ), file = Path.Combine( dir, "layout.xml" );
+		Directory.CreateDirectory( dir );
+		XmlDocument doc = new XmlDocument();
+		doc.LoadXml( "<settingsStorage/>" );
+		doc.DocumentElement.SetAttribute( "path", file );
+		XmlSettingsStorage storage = new XmlSettingsStorage();
+		storage.Init( doc.DocumentElement );
+		PageView view = new PageView( false, PageViewType.Static, "", new Page(), "p" );
+
+		Assert.Empty( storage.Load( view, "Left" ) );
+		storage.Save( view, "Left", new ControlData[] { new ControlData( "note", "<text>A</text>" ) } );
+		Assert.True( File.Exists( file ) );
+		Assert.Equal( "note", Assert.Single( storage.Load( view, "Left" ) ).ControlUID );
+		Directory.Delete( dir, true );
 	}
 }

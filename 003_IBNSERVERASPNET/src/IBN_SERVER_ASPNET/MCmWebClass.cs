@@ -160,7 +160,7 @@ namespace IBN_SERVER_ASPNET
             // Only the low 32 bits of the id are sent.
             writer.Write( (int)Value );
             writer.Flush();
-            return outputStream.GetBuffer();
+            return outputStream.ToArray();
         }
 
 
@@ -177,11 +177,11 @@ namespace IBN_SERVER_ASPNET
 
             byte[] data = System.Text.Encoding.Unicode.GetBytes(Param1);
             writer.Write(data);
-            writer.Write( 0 );
-            writer.Write( 0 );
+            writer.Write( (byte)0 );
+            writer.Write( (byte)0 );
 
             writer.Flush();
-            return outputStream.GetBuffer();
+            return outputStream.ToArray();
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace IBN_SERVER_ASPNET
             writer.Write( (byte)0 );
 
             writer.Flush();
-            return outputStream.GetBuffer();
+            return outputStream.ToArray();
         }
 
         #endregion

@@ -299,6 +299,7 @@ namespace IBNInfo
 				string SqlDatabase = (string)rk.GetValue("MC_SQL_DATABASE");
 				string SqlUser = (string)rk.GetValue("MC_SQL_USER");
 				string SqlPassword = (string)rk.GetValue("MC_SQL_PASSWORD");
+				rk.Close();
 
 				// Add value
 				result.Add("Sql Server", SqlServer);
@@ -362,6 +363,7 @@ namespace IBNInfo
 				result.Add("IIS Web Server Number", val.ToString());
 
 				val = rk.GetValue("INSTALLDIR");
+				rk.Close();
 				result.Add("Installdir", val.ToString());
 			}
 			catch (Exception ex)
@@ -557,6 +559,7 @@ namespace IBNInfo
 				RegistryKey rk = HKLM.OpenSubKey(String.Format(@"SOFTWARE\Mediachase\Instant Business Network\{0}\Server\Install", IbnConst.Version1), false);
 
                 string iBNDirectory = (string)rk.GetValue("INSTALLDIR");
+                rk.Close();
 
                 System.IO.DirectoryInfo info = new DirectoryInfo(iBNDirectory);
                 FindDLL(info, result);

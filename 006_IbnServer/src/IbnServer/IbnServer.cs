@@ -517,7 +517,8 @@ namespace IbnServer
 
 		/// <summary>
 		/// A service in any state other than Stopped is left as it is and reported as OK. Once
-		/// started, the code waits for Running with no timeout.
+		/// started, the code waits up to two minutes for Running; a service that does not get
+		/// there fails the step.
 		/// </summary>
 		static void StartService(string name)
 		{
@@ -528,7 +529,7 @@ namespace IbnServer
 				if (controller.Status == ServiceControllerStatus.Stopped)
 				{
 					controller.Start();
-					controller.WaitForStatus(ServiceControllerStatus.Running);
+					controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(2));
 				}
 				LogWriteOk();
 			}

@@ -50,6 +50,7 @@ namespace IbnServer
 		{
             try
             {
+                Console.WriteLine(message);
                 if (m_Writer != null)
                 {
                     m_Writer.WriteLine(message);
@@ -57,7 +58,6 @@ namespace IbnServer
                     // process ends abruptly.
                     m_Writer.Flush();
                 }
-                Console.WriteLine(message);
             }
             catch
             {

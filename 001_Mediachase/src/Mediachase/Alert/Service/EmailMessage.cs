@@ -93,15 +93,15 @@ namespace Mediachase.Alert.Service
 		#region Constructors
 
 		/// <summary>
-		/// Defaults come from configuration; a missing or non-numeric SmtpPort makes long.Parse
-		/// throw, so the message cannot be created.
+		/// Defaults come from configuration; a missing SmtpPort gives the SMTP port 25, and a
+		/// non-numeric one makes long.Parse throw, so the message cannot be created.
 		/// </summary>
 		public EmailAlertMessage()
 		{
 			// Read settings
 			NameValueCollection settings	= EmailAlertProviderCfg.GetSettings();
 			m_SmtpServer	= settings[ EmailAlertProviderCfg.SmtpServer ];
-			m_SmtpPort		= long.Parse( settings[ EmailAlertProviderCfg.SmtpPort ] );
+			m_SmtpPort		= settings[ EmailAlertProviderCfg.SmtpPort ] == null ? 25 : long.Parse( settings[ EmailAlertProviderCfg.SmtpPort ] );
 			// Only "true", in any case, turns TLS on; any other value or absence means off.
 			m_SmtpUseTls	= ( 0 == string.Compare( settings[ EmailAlertProviderCfg.SmtpUseTls ], "true", true ) );
 			m_SmtpAuthenticate	= ( 0 == string.Compare( settings[ EmailAlertProviderCfg.SmtpAuthenticate ], "true", true ) );
