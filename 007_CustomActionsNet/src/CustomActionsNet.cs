@@ -13,31 +13,31 @@ internal struct HWND__
 internal class Module
 {
     [DllImport("C:\\WINDOWS\\system32\\MSI.DLL", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
-    public unsafe static extern void delete(void* p0);
+    public unsafe static extern void delete(void* ptr);
 
     [DllImport("C:\\WINDOWS\\system32\\MSI.DLL", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
-    public unsafe static extern uint MsiGetPropertyW(uint p0, ushort* p1, ushort* p2, uint* p3);
+    public unsafe static extern uint MsiGetPropertyW(uint hInstall, ushort* szName, ushort* szValueBuf, uint* pcchValueBuf);
 
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
-    public unsafe static extern void* @new(uint p0);
+    public unsafe static extern void* @new(uint size);
 
     [DllImport("C:\\WINDOWS\\system32\\MSI.DLL", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
-    public unsafe static extern uint MsiSetPropertyW(uint p0, ushort* p1, ushort* p2);
+    public unsafe static extern uint MsiSetPropertyW(uint hInstall, ushort* szName, ushort* szValue);
 
     [DllImport("USER32.DLL", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
-    public unsafe static extern int MessageBoxW(HWND__* p0, ushort* p1, ushort* p2, uint p3);
+    public unsafe static extern int MessageBoxW(HWND__* hWnd, ushort* lpText, ushort* lpCaption, uint uType);
 
     [DllImport("USER32.DLL", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
-    public unsafe static extern int SetForegroundWindow(HWND__* p0);
+    public unsafe static extern int SetForegroundWindow(HWND__* hWnd);
 
     [DllImport("USER32.DLL", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
     public unsafe static extern HWND__* GetDesktopWindow();
 
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
-    public unsafe static extern uint wcslen(ushort* p0);
+    public unsafe static extern uint wcslen(ushort* str);
 
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, PreserveSig = true, SetLastError = false)]
-    public unsafe static extern int wcscpy_s(void* p0, uint p1, void* p2);
+    public unsafe static extern int wcscpy_s(void* dest, uint dest_size, void* src);
 
     public unsafe static uint StartSqlService(uint hInstall)
     {
@@ -61,24 +61,24 @@ internal class Module
         return 0u;
     }
 
-    public unsafe static void GalneLin(ushort** sz)
+    public unsafe static void FreeString(ushort** sz)
     {
         // Reads the pointer as a 32-bit value, so this assumes a 32-bit process.
-        uint num = (uint)(*(int*)sz);
-        if (num != 0)
+        uint address = (uint)(*(int*)sz);
+        if (address != 0)
         {
             // The slot is zeroed after freeing, so a second call on the same pointer does nothing.
-            delete((void*)num);
+            delete((void*)address);
             *(int*)sz = 0;
         }
     }
 
-    public unsafe static void GalneLinW(ushort** sz)
+    public unsafe static void FreeStringW(ushort** sz)
     {
-        uint num = (uint)(*(int*)sz);
-        if (num != 0)
+        uint address = (uint)(*(int*)sz);
+        if (address != 0)
         {
-            delete((void*)num);
+            delete((void*)address);
             *(int*)sz = 0;
         }
     }
@@ -105,7 +105,7 @@ namespace CustomActionsNet
         /// </summary>
         public unsafe int Validate(ushort* szServer, ushort* szUser, ushort* szPassword, ushort* szDatabase, int* pMajorVersion, int* pMinorVersion, int* pBuildNumber)
         {
-            int num = 0;
+            int stage = 0;
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
             builder.DataSource = new string((char*)szServer);
             builder.UserID = new string((char*)szUser);
@@ -113,34 +113,30 @@ namespace CustomActionsNet
             // Connects to master so the login can succeed even when the requested database does
             // not exist yet; its existence is tested separately below.
             builder.InitialCatalog = "master";
-            string text = builder.ConnectionString;
-            using (SqlConnection sqlConnection = new SqlConnection(text))
+            using (SqlConnection sqlConnection = new SqlConnection(builder.ConnectionString))
             {
                 try
                 {
                     sqlConnection.Open();
-                    num = 1;
+                    stage = 1;
                     SqlCommand sqlCommand = new SqlCommand("SELECT SERVERPROPERTY('productversion')", sqlConnection);
-                    object obj = sqlCommand.ExecuteScalar().ToString();
-                    string text2 = string.Empty;
-                    if (obj != null)
+                    object productVersion = sqlCommand.ExecuteScalar().ToString();
+                    string version = string.Empty;
+                    if (productVersion != null)
                     {
-                        text2 = obj.ToString();
+                        version = productVersion.ToString();
                     }
-                    num = 2;
-                    string[] array = text2.Split(".".ToCharArray());
+                    stage = 2;
+                    string[] parts = version.Split(".".ToCharArray());
                     // With fewer than three dot-separated parts the outputs stay untouched and the
                     // result stays 2. An int.Parse failure is caught and also leaves 2, though
                     // earlier outputs may already be written.
-                    if (array.Length >= 3)
+                    if (parts.Length >= 3)
                     {
-                        string text3 = array[0];
-                        string text4 = array[1];
-                        string text5 = array[2];
-                        *pMajorVersion = int.Parse(text3);
-                        *pMinorVersion = int.Parse(text4);
-                        *pBuildNumber = int.Parse(text5);
-                        num = 3;
+                        *pMajorVersion = int.Parse(parts[0]);
+                        *pMinorVersion = int.Parse(parts[1]);
+                        *pBuildNumber = int.Parse(parts[2]);
+                        stage = 3;
                         sqlCommand.CommandText = "SELECT name FROM sysdatabases WHERE name = @name";
                         // The name is passed as a parameter rather than spliced into the SQL. The
                         // 128-character NVarChar fits a database name.
@@ -148,7 +144,7 @@ namespace CustomActionsNet
                         IDataReader dataReader = sqlCommand.ExecuteReader();
                         if (dataReader.Read())
                         {
-                            num = 4;
+                            stage = 4;
                         }
                         // The reader is closed before the using block disposes the connection.
                         dataReader.Close();
@@ -157,7 +153,7 @@ namespace CustomActionsNet
                 catch (Exception)
                 {
                 }
-                return num;
+                return stage;
             }
         }
     }
