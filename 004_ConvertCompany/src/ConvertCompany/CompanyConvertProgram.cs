@@ -22,7 +22,7 @@ namespace ConvertCompany
 
 			// Missing or non-numeric timeout or buffer settings make int.Parse throw here, outside
 			// the try, so the tool stops unhandled.
-			IbnConverter ibn = new IbnConverter(int.Parse(ConfigurationSettings.AppSettings["SqlCommandTimeout"]), args[0], args[1], (string)ConfigurationSettings.AppSettings["MainTablesFileName"], (string)ConfigurationSettings.AppSettings["PortalTablesFileName"],
+			IbnConverter ibn = new IbnConverter(int.Parse(ConfigurationSettings.AppSettings["SqlCommandTimeout"]), args[0], args[1], ConfigurationSettings.AppSettings["MainTablesFileName"], ConfigurationSettings.AppSettings["PortalTablesFileName"],
 				int.Parse(ConfigurationSettings.AppSettings["BinaryBufferSize"]));
 			ibn.Progress += new IbnConverter.OnProgress(converter_OnProgress);
 			try
@@ -33,8 +33,7 @@ namespace ConvertCompany
 			}
 			catch(Exception e)
 			{
-				string s = e.ToString();
-				Console.WriteLine(s);
+				Console.WriteLine(e.ToString());
 			}
 		}
 

@@ -25,9 +25,7 @@ namespace Mediachase.Alert.Service
 		/// </summary>
 		public static NameValueCollection GetSettings()
 		{
-			NameValueCollection settings	= ConfigurationSettings.GetConfig( "EmailAlertProvider" ) as NameValueCollection;
-
-			return settings;
+			return ConfigurationSettings.GetConfig( "EmailAlertProvider" ) as NameValueCollection;
 		}
 
 		#region IConfigurationSectionHandler Members
