@@ -561,8 +561,7 @@ namespace IBNInfo
                 string iBNDirectory = (string)rk.GetValue("INSTALLDIR");
                 rk.Close();
 
-                System.IO.DirectoryInfo info = new DirectoryInfo(iBNDirectory);
-                FindDLL(info, result);
+                FindDLL(new DirectoryInfo(iBNDirectory), result);
 
                 result = SortByKey(result);
             }
@@ -631,11 +630,11 @@ namespace IBNInfo
             XmlNode node = AppendNode(xmlCat, "category", "");
             AppendAttribute(node, "name", CategoryName);
 
-            XmlNode node2;
+            XmlNode recordNode;
             foreach (string key in listData.AllKeys)
             {
-                node2 = AppendNode(node, "record", listData[key]);
-                AppendAttribute(node2, "name", key);
+                recordNode = AppendNode(node, "record", listData[key]);
+                AppendAttribute(recordNode, "name", key);
             }
         }
 

@@ -892,33 +892,33 @@ namespace IbnServer
 		// WIN2003 and WinXP SP2
 		static bool Iis6AddWebExtension()
 		{
-			bool b = false;
+			bool added = false;
 			try
 			{
 				DirectoryEntry deInet = new DirectoryEntry("IIS://localhost/w3svc");
 				// Any failure, including an IIS version without AddExtensionFile, is swallowed and
 				// reported as false.
 				deInet.Invoke("AddExtensionFile", new object[] { Settings.WebInstMsgDll, true, "", true, "IBN Server 4.1" });
-				b = true;
+				added = true;
 			}
 			catch
 			{ }
-			return b;
+			return added;
 		}
 
 
 		static bool Iis6DeleteWebExtension()
 		{
-			bool b = false;
+			bool deleted = false;
 			try
 			{
 				DirectoryEntry deInet = new DirectoryEntry("IIS://localhost/w3svc");
 				deInet.Invoke("DeleteExtensionFileRecord", new object[] { Settings.WebInstMsgDll });
-				b = true;
+				deleted = true;
 			}
 			catch
 			{ }
-			return b;
+			return deleted;
 		}
 
 		#endregion
@@ -1069,8 +1069,7 @@ namespace IbnServer
 			{
 				while (reader.Read())
 				{
-					string s = reader["dbname"].ToString();
-					if (string.Compare(s, dbName, true) == 0)
+					if (string.Compare(reader["dbname"].ToString(), dbName, true) == 0)
 					{
 						spids.Add(reader["spid"].ToString());
 					}
@@ -1078,9 +1077,9 @@ namespace IbnServer
 				}
 			}
 
-			foreach (string s in spids)
+			foreach (string spid in spids)
 			{
-				SqlExecuteCommand(con, "KILL " + s);
+				SqlExecuteCommand(con, "KILL " + spid);
 			}
 		}
 

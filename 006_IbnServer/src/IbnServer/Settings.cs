@@ -199,7 +199,7 @@ namespace IbnServer
 		/// <param name="args">Массив параметров сервера установки</param>
 		public static bool Init(string[] args)
 		{
-			string prefix = "\"";
+			string quote = "\"";
 
 			foreach (string p in args)
 			{
@@ -217,7 +217,7 @@ namespace IbnServer
 						string val = p.Substring(sepIndex + 1);
 						// Strips one pair of surrounding double quotes, e.g. "\"My Co\"" becomes
 						// "My Co"; an empty or "\"\"" value becomes null.
-						if (val.Length >= 2 && val.StartsWith(prefix) && val.EndsWith(prefix))
+						if (val.Length >= 2 && val.StartsWith(quote) && val.EndsWith(quote))
 							val = val.Substring(1, val.Length - 2);
 						if (val.Length == 0)
 							val = null;
@@ -381,8 +381,8 @@ namespace IbnServer
 					if (createNew) 
 					{
 						// Site entry names are parsed as numbers; a non-numeric name throws.
-						long num = long.Parse(d.Name);
-						if (num > max) max = num;
+						long number = long.Parse(d.Name);
+						if (number > max) max = number;
 					}
 					else if (d.Properties["ServerComment"][0].ToString() == serverName) 
 					{
