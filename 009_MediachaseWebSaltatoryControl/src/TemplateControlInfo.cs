@@ -23,10 +23,8 @@ namespace Mediachase.WebSaltatoryControl
 
 		public override Control Create (PageView pageView, string ControlPlaceId, int index)
 		{
-			// Page derives from TemplateControl, so the cast holds. The place id and index are not
-			// used here.
-			Control ret = ((TemplateControl) pageView.OwnerPage).LoadControl (_controlPath);
-			return ret;
+			// The place id and index are not used here.
+			return pageView.OwnerPage.LoadControl (_controlPath);
 		}
 
 		public override bool HasPropertyControl
@@ -41,8 +39,7 @@ namespace Mediachase.WebSaltatoryControl
 
 		public override Control CreatePropertyControl (PageView pageView, string ControlPlaceId, int index)
 		{
-			Control ret = ((TemplateControl) pageView.OwnerPage).LoadControl (_controlPropertyPagePath);
-			return ret;
+			return pageView.OwnerPage.LoadControl (_controlPropertyPagePath);
 		}
 
 		public string VirtualPath

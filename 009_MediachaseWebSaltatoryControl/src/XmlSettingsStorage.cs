@@ -137,19 +137,19 @@ namespace Mediachase.WebSaltatoryControl
 				//Save Controls
 				foreach(ControlData item in data)
 				{
-					XmlNode typeNode = doc.CreateElement("controlData");
+					XmlNode controlDataNode = doc.CreateElement("controlData");
 
 					XmlAttribute controlDataAtt = doc.CreateAttribute("uid");
 					controlDataAtt.Value = item.ControlUID;
-					typeNode.Attributes.Append(controlDataAtt);
+					controlDataNode.Attributes.Append(controlDataAtt);
 
 					XmlNode settingsNode = doc.CreateElement("settings");
 					// Settings must be a well-formed XML fragment, or setting InnerXml throws and
 					// nothing is saved.
 					settingsNode.InnerXml = item.Settings;
-					typeNode.AppendChild(settingsNode);
+					controlDataNode.AppendChild(settingsNode);
 
-					nodeControlPlace.AppendChild(typeNode);
+					nodeControlPlace.AppendChild(controlDataNode);
 				}
 
 				nodePage.AppendChild(nodeControlPlace);
