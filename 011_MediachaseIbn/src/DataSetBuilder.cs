@@ -93,8 +93,7 @@ namespace Mediachase.Ibn
         private MatchCollection FindActiveTextElement(string Text)
         {
             string pattern = @"(?<FirstBrace><%=)(\W)*(?<ActiveText>\w+)(\W)*(?<LastBrace>%>)";
-            MatchCollection elements = Regex.Matches(Text, pattern);
-            return elements;
+            return Regex.Matches(Text, pattern);
         }
 
         /// <summary>
@@ -621,9 +620,9 @@ namespace Mediachase.Ibn
             bool ContainsColumns = parameters.ContainsKey("Columns");
             // Qualifies the key with the table alias only when it has no dot, so the metadata join
             // does not hit an ambiguous column.
-            string TABLE = tableinfo.PrimaryKey.Value;
-            if (TABLE.IndexOf('.') == -1 && tableinfo.SqlTableAlias != String.Empty && tableinfo.SqlTableAlias != null)
-                TABLE = tableinfo.SqlTableAlias + '.' + TABLE;
+            string primaryKey = tableinfo.PrimaryKey.Value;
+            if (primaryKey.IndexOf('.') == -1 && tableinfo.SqlTableAlias != String.Empty && tableinfo.SqlTableAlias != null)
+                primaryKey = tableinfo.SqlTableAlias + '.' + primaryKey;
             string[] metaclasses = tableinfo.GetUniqueMetaClasses();
             string result = String.Empty;
 
@@ -640,7 +639,7 @@ namespace Mediachase.Ibn
                 parameters["ParentTableRef"] = CreateSqlRefQuery(table, tableinfo, metaclass, dsparams);
                 // Add indication of MetaClassId to CustomActiveMarkers 
                 CustomActiveMarkers["MetaClassId"] = metaclass.Id.ToString();
-                CustomActiveMarkers["MetaTableJoin"] = String.Format("LEFT JOIN {0} ON {1}={0}.ObjectId", metaclass.TableName, TABLE);
+                CustomActiveMarkers["MetaTableJoin"] = String.Format("LEFT JOIN {0} ON {1}={0}.ObjectId", metaclass.TableName, primaryKey);
                 // UNION ALL needs every branch to produce the same column list; unattached fields
                 // are selected as NULL for that reason.
                 if (result != String.Empty)

@@ -76,7 +76,7 @@ namespace Mediachase.Ibn
 		{
 			try
 			{
-				UserLight user = Authenticate(login, password);
+				Authenticate(login, password);
 
 				NameValueCollection parameters = new NameValueCollection();
 				//get entryPoints 
@@ -140,8 +140,7 @@ namespace Mediachase.Ibn
 				string strFilter = m.Groups["felement"].Value.Trim(); 
 				// we have found possible filter 
 				if (strFilter != string.Empty) { 
-					FilterElement fe = FilterElement.Parse(strFilter); 
-					retVal.Filters.Add(fe); 
+					retVal.Filters.Add(FilterElement.Parse(strFilter)); 
 				} 
 			} 
 
@@ -159,8 +158,7 @@ namespace Mediachase.Ibn
 				string strFilter = m.Groups["felement"].Value.Trim(); 
 				// we have found possible filter 
 				if (strFilter != string.Empty) { 
-					FilterElement fe = FilterElement.Parse(strFilter); 
-					retVal.Filters.Add(fe); 
+					retVal.Filters.Add(FilterElement.Parse(strFilter)); 
 				} 
 			} 
 
@@ -225,9 +223,8 @@ namespace Mediachase.Ibn
 				{
 					string mode = m.Groups["mode"].Value;
 					string value = m.Groups["value"].Value;
-					string split = ",";
-					string[] array = value.Split(split.ToCharArray());
-					foreach (string item in array)
+					string[] tableNames = value.Split(",".ToCharArray());
+					foreach (string item in tableNames)
 					{
 						retVal.Deeps.Add(new DeepElement(item.Trim(), (DeepLevel)Enum.Parse(typeof(DeepLevel), mode,true)));
 					}
@@ -308,13 +305,11 @@ namespace Mediachase.Ibn
 
 		public string[] GetEntryPoints(NameValueCollection parameters) 
 		{ 
-			IbnPortalModulesWrapper ibnModules = GetEntryPointModules(parameters); 
-			return ibnModules.GetEntryPoints();
+			return GetEntryPointModules(parameters).GetEntryPoints();
 		}
 		public DataSet GetDataSet(string entryPoint, DataSetBuilderParams dsparams, NameValueCollection parameters) 
 		{ 
-			IbnPortalModulesWrapper ibnModules = GetEntryPointModules(parameters); 
-			return ibnModules.GetDataSet(entryPoint, dsparams, parameters);
+			return GetEntryPointModules(parameters).GetDataSet(entryPoint, dsparams, parameters);
 		}
 
 		/// <summary> 
@@ -326,8 +321,7 @@ namespace Mediachase.Ibn
 		/// <returns></returns> 
 		public DataTableInfo GetRootTableInfo(string entryPoint, NameValueCollection parameters) 
 		{ 
-			IbnPortalModulesWrapper ibnModules = GetEntryPointModules(parameters); 
-			return ibnModules.GetRootTableInfo(entryPoint);
+			return GetEntryPointModules(parameters).GetRootTableInfo(entryPoint);
 		}
 	}
 
