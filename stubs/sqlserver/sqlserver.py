@@ -46,8 +46,7 @@ def db_path(name):
 	return None
 
 def bvar(s):
-	b = s.encode('utf-16-le')
-	return bytes([len(s)]) + b
+	return bytes([len(s)]) + s.encode('utf-16-le')
 
 def usvar(s):
 	return struct.pack('<H', len(s)) + s.encode('utf-16-le')
