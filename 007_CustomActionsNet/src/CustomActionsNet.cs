@@ -120,12 +120,7 @@ namespace CustomActionsNet
                     sqlConnection.Open();
                     stage = 1;
                     SqlCommand sqlCommand = new SqlCommand("SELECT SERVERPROPERTY('productversion')", sqlConnection);
-                    object productVersion = sqlCommand.ExecuteScalar().ToString();
-                    string version = string.Empty;
-                    if (productVersion != null)
-                    {
-                        version = productVersion.ToString();
-                    }
+                    string version = sqlCommand.ExecuteScalar().ToString();
                     stage = 2;
                     string[] parts = version.Split(".".ToCharArray());
                     // With fewer than three dot-separated parts the outputs stay untouched and the
